@@ -95,6 +95,7 @@ namespace GMusicBoxUpdater
                 }
                 while (File.Exists(SavePath));
             }
+            md.Start(url, savepath, true);
             t = new System.Timers.Timer();
             t.Enabled = true;
             t.Interval = 1;
@@ -107,7 +108,6 @@ namespace GMusicBoxUpdater
             t1.Elapsed += new System.Timers.ElapsedEventHandler(t1_Elapsed);
             t1.Start();
 
-            md.Start(url, savepath, true);
             status = "下载中";
             StartedDownload = true;
         }

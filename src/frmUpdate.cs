@@ -74,6 +74,7 @@ namespace GMusicBoxUpdater
                 }
                 catch { }
             }
+            button1.Enabled = true;
             button1.PerformClick();
         }
 
@@ -102,7 +103,7 @@ namespace GMusicBoxUpdater
                 XmlDocument doc = new XmlDocument();
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.DtdProcessing = DtdProcessing.Ignore;
-                using (XmlReader reader = XmlReader.Create("http://updates.example/update.xml", settings))
+                using (XmlReader reader = XmlReader.Create(Properties.Settings.Default.UpdateUrl, settings))
                     doc.Load(reader);
                 vers = doc.DocumentElement.SelectSingleNode("version");
                 appUrl = doc.DocumentElement.SelectSingleNode("appUrl");

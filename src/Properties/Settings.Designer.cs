@@ -14,5 +14,13 @@ namespace GMusicBoxUpdater.Properties
 
         public Settings() { }
 
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://updates.example/update.xml")]
+        public string UpdateUrl {
+            get {
+                return ((string)(this["UpdateUrl"]));
+            }
+        }
+
     }
 }

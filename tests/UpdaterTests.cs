@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GMusicBoxUpdater.Tests
+{
+    public class UpdaterTests : IDisposable
+    {
+        readonly HttpListener server = new HttpListener();
+        readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        readonly byte[] payload = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
+        readonly string url;
+        readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        readonly string appPath;
+        readonly List<string> asked = new List<string>();
+        frmUpdate form;
+        Process running;
+
+        public UpdaterTests()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            server.Prefixes.Add(url);
+            server.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+            Properties.Settings.Default["UpdateUrl"] = url + "update.xml";
+            Directory.CreateDirectory(dir);
+            appPath = Path.Combine(dir, "app.exe");
+            File.WriteAllText(appPath, "old program");
+            files["/new.exe"] = payload;
+            foreach (string download in Directory.GetFiles(Application.UserAppDataPath, "temp*.exe")) File.Delete(download);
+        }
+
+        public void Dispose()
+        {
+            if (form != null) form.Dispose();
+            if (running != null && !running.HasExited) running.Kill();
+            server.Stop();
+            Directory.Delete(dir, true);
+        }
+
+        void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext c = server.GetContext();
+                    Thread.Sleep(100); // as a remote server would, answers after the window is up
+                    byte[] body;
+                    if (files.TryGetValue(c.Request.Url.AbsolutePath, out body))
+                    {
+                        c.Response.ContentLength64 = body.Length;
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                    }
+                    else c.Response.StatusCode = 404;
+                    c.Response.Close();
+                }
+            }
+            catch (Exception) { }
+        }
+
+        void Publish(string version)
+        {
+            files["/update.xml"] = Encoding.UTF8.GetBytes("<update><version>" + version + "</version><appUrl>" + url
+                + "new.exe</appUrl><time>2026.12.18</time><detail>first crlfsecond</detail></update>");
+        }
+
+        static void Pump(Func<bool> done)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        // Answers each message box that opens while the loop runs, with the button that pick names.
+        System.Windows.Forms.Timer Answer(Func<string, DialogResult> pick)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (box.GetType().Name != "MessageBoxForm" || !box.Visible) continue;
+                    string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                    asked.Add(text);
+                    string answer = pick(text).ToString();
+                    box.Controls.OfType<Button>().First(b => b.Text == answer).PerformClick();
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+
+        Control Find(string name) { return form.Controls[name]; }
+        Downloader Bar { get { return (Downloader)Find("progressBar1"); } }
+
+        void Open(string version)
+        {
+            form = new frmUpdate(appPath, version);
+            form.Show();
+            Pump(() => !Find("label3").Visible || Find("label3").Text != "正在检查更新，请稍候...");
+        }
+
+        void OpenNewer()
+        {
+            Publish("3.0.0.5");
+            Open("1.0.0.0");
+        }
+
+        // Clicks 开始 and runs the download and the install, answering each box with pick.
+        void ClickStart(Func<string, DialogResult> pick, Func<bool> done)
+        {
+            using (Answer(pick))
+            {
+                ((Button)Find("button1")).PerformClick();
+                Pump(done);
+            }
+        }
+
+        void RunProgram()
+        {
+            File.Copy("/bin/sleep", appPath, true);
+            running = Process.Start(new ProcessStartInfo(appPath, "60") { UseShellExecute = false });
+            Thread.Sleep(200);
+        }
+
+        [Fact]
+        public void WrongStartShowsMessageAndNoWindow()
+        {
+            bool updaterOpen = true;
+            using (Answer(text => { updaterOpen = Application.OpenForms.OfType<frmUpdate>().Any(); return DialogResult.OK; }))
+                typeof(frmUpdate).Assembly.EntryPoint.Invoke(null, new object[] { new[] { appPath } });
+            Assert.Equal(new[] { "参数无效！" }, asked);
+            Assert.False(updaterOpen);
+        }
+
+        [Fact]
+        public void CheckUpToDate()
+        {
+            Publish("1.0.0.0");
+            Open("1.0.0.0");
+            Assert.Equal("谷歌音乐盒目前已是最新版本（1.0.0.0）", Find("label3").Text);
+        }
+
+        [Fact]
+        public void CheckFindsNewerVersion()
+        {
+            OpenNewer();
+            Assert.Equal("3.0.0.5版于2026.12.18更新", Find("label2").Text);
+            Assert.Equal("first \r\nsecond", Find("textBox1").Text);
+            Assert.Equal(url + "new.exe", Bar.Url);
+            Assert.Equal(Application.UserAppDataPath + "\\temp.exe", Bar.SavePath);
+        }
+
+        [Theory]
+        [InlineData(false, "1.0.0.0")] // the server answers 404
+        [InlineData(true, "1.0")]      // the given version has fewer than four parts
+        public void CheckFailsReportsAndWritesLog(bool published, string version)
+        {
+            if (published) Publish("3.0.0.5");
+            Open(version);
+            Assert.StartsWith("自动更新失败，原因：", Find("label3").Text);
+            Assert.True(File.Exists(Path.Combine(dir, "GMUpdater.log")));
+        }
+
+        [Fact]
+        public void DownloadKeptWhenProgramStillRunsAndIgnored()
+        {
+            RunProgram();
+            OpenNewer();
+            ClickStart(text => DialogResult.Ignore, () => asked.Count == 1 && Find("button1").Enabled);
+            Assert.Equal(payload, File.ReadAllBytes(Bar.SavePath));
+            Assert.Equal("更新", Find("button1").Text);
+            Assert.False(running.HasExited);
+        }
+
+        [Fact]
+        public void InstallReplacesProgramAndAsksToRun()
+        {
+            OpenNewer();
+            ClickStart(text => DialogResult.Cancel, () => asked.Count == 1);
+            Assert.Equal(payload, File.ReadAllBytes(appPath));
+            Assert.Contains("是否立即运行？", asked[0]);
+        }
+
+        [Fact]
+        public void InstallReplacesRsmBesideProgram()
+        {
+            string rsm = Path.Combine(dir, "app.rsm");
+            File.WriteAllText(rsm, "old resources");
+            OpenNewer();
+            ClickStart(text => DialogResult.Cancel, () => asked.Count == 1);
+            Assert.Equal(payload, File.ReadAllBytes(rsm));
+            Assert.Equal("old program", File.ReadAllText(appPath));
+        }
+
+        [Fact]
+        public void InstallAbortEndsRunningProgramFirst()
+        {
+            RunProgram();
+            OpenNewer();
+            ClickStart(text => text.Contains("是否立即运行？") ? DialogResult.Cancel : DialogResult.Abort, () => asked.Count == 2);
+            Assert.True(running.WaitForExit(5000));
+            Assert.Equal(payload, File.ReadAllBytes(appPath));
+        }
+
+        [Fact]
+        public void DownloadBesideExistingFileTakesNextName()
+        {
+            OpenNewer();
+            string taken = Bar.SavePath;
+            File.WriteAllText(taken, "earlier download");
+            ClickStart(text => DialogResult.Cancel, () => asked.Count == 1);
+            Assert.Equal(Application.UserAppDataPath + "\\temp (1).exe", Bar.SavePath);
+            Assert.Equal("earlier download", File.ReadAllText(taken));
+            Assert.Equal(payload, File.ReadAllBytes(appPath));
+        }
+    }
+}
