@@ -58,7 +58,7 @@ namespace GMusicBoxUpdater
         {
             get
             {
-                if (status == "下载中" && Speed > 0)
+                if (status == "下载中" && Speed > 0 && TotalSize > 0)
                 {
                     DateTime dt = new DateTime();
                     long l = this.TotalSize - this.BytesReceived;
@@ -76,6 +76,7 @@ namespace GMusicBoxUpdater
         {
             status = "连接中";
             BeginDownload = true;
+            md.DownloadFrom = url;
             md.PerpareDownload();
             this.Value = 0;
             status = "就绪";
@@ -129,6 +130,10 @@ namespace GMusicBoxUpdater
             md.Stop();
             md = null;
             md = new MusicDownloader();
+            md.DownloadProgressChanged += new EventHandler(md_DownloadProgressChanged);
+            md.DownloadComplete += new EventHandler(md_DownloadComplete);
+            t.Dispose();
+            t1.Dispose();
         }
 
         public void Pause()
@@ -166,6 +171,7 @@ namespace GMusicBoxUpdater
                 t1.Dispose();
                 this.Stop();
                 md.DownloadedSize = 0;
+                md.DownloadCompleted = true;
                 this.SetValue(Maximum);
                 return;
             }

@@ -24,7 +24,7 @@ namespace GMusicBoxUpdater
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(this.DownloadFrom);
-                this.TotalSize = request.GetResponse().ContentLength;
+                this.TotalSize = Math.Max(0, request.GetResponse().ContentLength);
                 request.Abort();
             }
             catch
@@ -124,22 +124,23 @@ namespace GMusicBoxUpdater
                 nreadsize = 0;
                 if (!Directory.Exists(System.IO.Path.GetDirectoryName(filename))) Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
                 fs = new FileStream(filename, FileMode.Create);
-                fs.Write(new byte[settings.TotalSize], 0, (int)settings.TotalSize);
+                fs.SetLength(settings.TotalSize);
                 fs.Position = 0;
-                //指定URL请求文件
-                request = (HttpWebRequest)WebRequest.Create(strUrl);
-                request.AddRange(0, (int)settings.TotalSize);
                 for (int j = 1; j < 100; j++)//开启连接次数100
                 {
                     try
                     {
                         if (j == 100) break;
+                        //指定URL请求文件
+                        request = (HttpWebRequest)WebRequest.Create(strUrl);
+                        request.AddRange(0);
                         ns = request.GetResponse().GetResponseStream();
                         nreadsize = ns.Read(nbytes, 0, 512);
                     }
-                    catch { continue; }
+                    catch { ns = null; continue; }
                     break;
                 }
+                if (ns == null) outreceive = true;
                 while (nreadsize > 0)
                 {
                     if (outreceive) break;
@@ -154,8 +155,9 @@ namespace GMusicBoxUpdater
                             settings.OnDownloadProgressChanged();
                         }
                     }
-                    catch { }
+                    catch { outreceive = true; }
                 }
+                if (fs.Position < settings.TotalSize) outreceive = true;
                 if (!outreceive) settings.DownloadedSize += 512;
             }
             try { fs.Close(); fs.Dispose(); }

@@ -66,7 +66,7 @@ namespace GMusicBoxUpdater
                         while (!p.HasExited)
                         {
                             DialogResult r = MessageBox.Show("更新文件已下载完毕，现在需要安装更新，请先关闭谷歌音乐盒，单击“重试”按钮继续。\n您也可以单击“中止”按钮，程序将自动结束谷歌音乐盒，单击“忽略”按钮结束更新。\n\n注：自动结束进程将不会保存列表等数据。",Text, MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Asterisk);
-                            if (r == DialogResult.Abort) { p.Kill(); break; }
+                            if (r == DialogResult.Abort) { p.Kill(); p.WaitForExit(); break; }
                             else if (r == DialogResult.Ignore) { button1.Enabled = true; return; }
                         }
                         break;
@@ -115,8 +115,8 @@ namespace GMusicBoxUpdater
                     string[] ver2 = vers.InnerText.Split('.');
                     string[] ver1 = version.Split('.');
                     int i;
-                    for (i = 3; i >= 0; i--) { if (int.Parse(ver2[i]) > int.Parse(ver1[i])) { e.Result = 1; break; } }
-                    if (i == -1) e.Result = 0;
+                    for (i = 0; i <= 3; i++) { if (int.Parse(ver2[i]) != int.Parse(ver1[i])) { e.Result = int.Parse(ver2[i]) > int.Parse(ver1[i]) ? 1 : 0; break; } }
+                    if (i == 4) e.Result = 0;
                 }
             }
             catch (Exception ex) { ReportErrorCallBack r = new ReportErrorCallBack(ReportError); Invoke(r, ex); e.Result = false; }

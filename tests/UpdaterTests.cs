@@ -24,6 +24,8 @@ namespace GMusicBoxUpdater.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         readonly string appPath;
         readonly List<string> asked = new List<string>();
+        string download = "whole"; // how the server sends new.exe: whole, chunked (no length) or cut (dropped part way)
+        int downloadRequests;
         frmUpdate form;
         Process running;
 
@@ -59,15 +61,19 @@ namespace GMusicBoxUpdater.Tests
                 while (true)
                 {
                     HttpListenerContext c = server.GetContext();
-                    Thread.Sleep(100); // as a remote server would, answers after the window is up
+                    string sent = "whole";
+                    if (c.Request.Url.AbsolutePath == "/update.xml") Thread.Sleep(100); // as a remote server would, answers after the window is up
+                    else { sent = download; Interlocked.Increment(ref downloadRequests); }
                     byte[] body;
-                    if (files.TryGetValue(c.Request.Url.AbsolutePath, out body))
+                    try
                     {
-                        c.Response.ContentLength64 = body.Length;
-                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        if (!files.TryGetValue(c.Request.Url.AbsolutePath, out body)) c.Response.StatusCode = 404;
+                        else if (sent == "chunked") c.Response.SendChunked = true;
+                        else c.Response.ContentLength64 = body.Length;
+                        if (body != null) c.Response.OutputStream.Write(body, 0, sent == "cut" ? 1000 : body.Length);
+                        if (sent == "cut") c.Response.Abort(); else c.Response.Close();
                     }
-                    else c.Response.StatusCode = 404;
-                    c.Response.Close();
+                    catch (Exception) { } // the size query hangs up once it has the headers
                 }
             }
             catch (Exception) { }
@@ -152,12 +158,14 @@ namespace GMusicBoxUpdater.Tests
             Assert.False(updaterOpen);
         }
 
-        [Fact]
-        public void CheckUpToDate()
+        [Theory]
+        [InlineData("1.0.0.0", "1.0.0.0")]
+        [InlineData("1.9.9.9", "2.0.0.0")] // the server's build is older, though its later parts are greater
+        public void CheckUpToDate(string published, string version)
         {
-            Publish("1.0.0.0");
-            Open("1.0.0.0");
-            Assert.Equal("谷歌音乐盒目前已是最新版本（1.0.0.0）", Find("label3").Text);
+            Publish(published);
+            Open(version);
+            Assert.Equal("谷歌音乐盒目前已是最新版本（" + version + "）", Find("label3").Text);
         }
 
         [Fact]
@@ -171,12 +179,12 @@ namespace GMusicBoxUpdater.Tests
         }
 
         [Theory]
-        [InlineData(false, "1.0.0.0")] // the server answers 404
-        [InlineData(true, "1.0")]      // the given version has fewer than four parts
-        public void CheckFailsReportsAndWritesLog(bool published, string version)
+        [InlineData(null)]    // the server answers 404
+        [InlineData("three")] // the server's version is not a number
+        public void CheckFailsReportsAndWritesLog(string published)
         {
-            if (published) Publish("3.0.0.5");
-            Open(version);
+            if (published != null) Publish(published);
+            Open("1.0.0.0");
             Assert.StartsWith("自动更新失败，原因：", Find("label3").Text);
             Assert.True(File.Exists(Path.Combine(dir, "GMUpdater.log")));
         }
@@ -192,13 +200,39 @@ namespace GMusicBoxUpdater.Tests
             Assert.False(running.HasExited);
         }
 
-        [Fact]
-        public void InstallReplacesProgramAndAsksToRun()
+        [Theory]
+        [InlineData("whole")]
+        [InlineData("chunked")]
+        public void InstallReplacesProgramAndAsksToRun(string sent)
         {
+            download = sent;
             OpenNewer();
             ClickStart(text => DialogResult.Cancel, () => asked.Count == 1);
             Assert.Equal(payload, File.ReadAllBytes(appPath));
             Assert.Contains("是否立即运行？", asked[0]);
+            Assert.True(Bar.DownloadCompleted);
+            File.Delete(appPath);
+            using (Answer(text => DialogResult.Cancel))
+            {
+                Bar.Start(); // the same control downloads again
+                Pump(() => asked.Count == 2);
+            }
+            Assert.Equal(payload, File.ReadAllBytes(appPath));
+        }
+
+        [Theory]
+        [InlineData("missing", 100)] // 404 to the size query and to each of the 99 tries
+        [InlineData("cut", 2)]       // the connection drops part way through the file
+        public void FailedDownloadIsDeletedAndNotInstalled(string sent, int requests)
+        {
+            download = sent;
+            if (sent == "missing") files.Remove("/new.exe");
+            OpenNewer();
+            string savePath = Bar.SavePath;
+            ClickStart(text => DialogResult.Cancel, () => downloadRequests == requests && !File.Exists(savePath));
+            Assert.Empty(asked);
+            Assert.Equal("old program", File.ReadAllText(appPath));
+            Assert.False(File.Exists(savePath));
         }
 
         [Fact]
