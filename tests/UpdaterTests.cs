@@ -43,7 +43,7 @@ namespace GMusicBoxUpdater.Tests
             appPath = Path.Combine(dir, "app.exe");
             File.WriteAllText(appPath, "old program");
             files["/new.exe"] = payload;
-            foreach (string download in Directory.GetFiles(Application.UserAppDataPath, "temp*.exe")) File.Delete(download);
+            foreach (string earlier in Directory.GetFiles(Application.UserAppDataPath, "temp*.exe")) File.Delete(earlier);
         }
 
         public void Dispose()
