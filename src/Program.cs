@@ -5,9 +5,9 @@ namespace GMusicBoxUpdater
 {
     static class Program
     {
-        /**/// <summary>
-        /**/// 应用程序的主入口点。
-        /**/// </summary>
+        /// <summary>
+        /// 应用程序的主入口点。
+        /// </summary>
         [STAThread]
         static void Main(string[] args)
         {

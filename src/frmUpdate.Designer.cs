@@ -2,15 +2,15 @@ namespace GMusicBoxUpdater
 {
     partial class frmUpdate
     {
-        /**/// <summary> 
-        /**/// 必需的设计器变量。
-        /**/// </summary>
+        /// <summary> 
+        /// 必需的设计器变量。
+        /// </summary>
         private System.ComponentModel.IContainer components = null;
 
-        /**/// <summary> 
-        /**/// 清理所有正在使用的资源。
-        /**/// </summary>
-        /**/// <param name="disposing">如果应释放托管资源，为 true；否则为 false。</param>
+        /// <summary> 
+        /// 清理所有正在使用的资源。
+        /// </summary>
+        /// <param name="disposing">如果应释放托管资源，为 true；否则为 false。</param>
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -22,10 +22,10 @@ namespace GMusicBoxUpdater
 
         #region 窗体设计器生成的代码
 
-        /**/// <summary>
-        /**/// 设计器支持所需的方法 - 不要
-        /**/// 使用代码编辑器修改此方法的内容。
-        /**/// </summary>
+        /// <summary>
+        /// 设计器支持所需的方法 - 不要
+        /// 使用代码编辑器修改此方法的内容。
+        /// </summary>
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
