@@ -72,12 +72,12 @@ namespace GMusicBoxUpdater
         public bool DownloadCompleted { get { return md.DownloadCompleted; } }
         public string Status { get { return status; } }
 
-        public void PerpareDownload()
+        public void PrepareDownload()
         {
             status = "连接中";
             BeginDownload = true;
             md.DownloadFrom = url;
-            md.PerpareDownload();
+            md.PrepareDownload();
             this.Value = 0;
             status = "就绪";
 

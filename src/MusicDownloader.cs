@@ -19,7 +19,7 @@ namespace GMusicBoxUpdater
         public event EventHandler DownloadProgressChanged;
         public event EventHandler DownloadComplete;
 
-        public void PerpareDownload()
+        public void PrepareDownload()
         {
             try
             {
@@ -42,7 +42,7 @@ namespace GMusicBoxUpdater
             if(DownloadCompleted==false) { Stop(); try { if (File.Exists(SaveTo)) File.Delete(SaveTo); } catch { } }
             this.SaveTo = to;
             this.DownloadFrom = from;
-            if (TotalSize == 0) PerpareDownload();
+            if (TotalSize == 0) PrepareDownload();
             this.DownloadedSize = 0;
             this.DownloadCompleted = false;
 
