@@ -47,27 +47,27 @@ namespace GMusicBoxUpdater
             this.DownloadCompleted = false;
 
             httpfile = new HttpFile(this, replace);
-            threadk = new Thread(new ThreadStart(httpfile.receive));
-            threadk.Start();
+            downloadThread = new Thread(new ThreadStart(httpfile.receive));
+            downloadThread.Start();
         }
 
         public void Stop()
         {
-            if (threadk != null)
+            if (downloadThread != null)
             {
                 httpfile.OnStopDownload();
                 DownloadedSize = 0;
                 TotalSize = 0;
                 httpfile = new HttpFile(this, true);
-                threadk.Abort();
-                threadk = null;
+                downloadThread.Abort();
+                downloadThread = null;
                 try { if (DownloadCompleted == false) File.Delete(this.SaveTo); }
                 catch { }
                 this.DownloadCompleted = true;
             }
         }
 
-        Thread threadk = null;
+        Thread downloadThread = null;
         HttpFile httpfile = null;
 
         public bool paused = false;
@@ -85,7 +85,7 @@ namespace GMusicBoxUpdater
 
     class HttpFile
     {
-        public MusicDownloader settings;
+        public MusicDownloader downloader;
 
         public string filename;
         public string strUrl;
@@ -103,7 +103,7 @@ namespace GMusicBoxUpdater
 
         public HttpFile(MusicDownloader m, bool rp)
         {
-            settings = m;
+            downloader = m;
             rs = 0;
             this.replace = rp;
         }
@@ -115,16 +115,16 @@ namespace GMusicBoxUpdater
                 fs.Close();
             }
             catch { }
-            if (File.Exists(settings.SaveTo) == false || replace)
+            if (File.Exists(downloader.SaveTo) == false || replace)
             {
-                filename = settings.SaveTo;
-                strUrl = settings.DownloadFrom;
+                filename = downloader.SaveTo;
+                strUrl = downloader.DownloadFrom;
                 ns = null;
                 nbytes = new byte[512];
                 nreadsize = 0;
                 if (!Directory.Exists(System.IO.Path.GetDirectoryName(filename))) Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
                 fs = new FileStream(filename, FileMode.Create);
-                fs.SetLength(settings.TotalSize);
+                fs.SetLength(downloader.TotalSize);
                 fs.Position = 0;
                 for (int j = 1; j < 100; j++)//开启连接次数100
                 {
@@ -146,19 +146,19 @@ namespace GMusicBoxUpdater
                     if (outreceive) break;
                     try
                     {
-                        if (settings.paused == false)
+                        if (downloader.paused == false)
                         {
                             fs.Write(nbytes, 0, nreadsize);
                             nreadsize = ns.Read(nbytes, 0, 512);
                             rs += nreadsize;
-                            settings.DownloadedSize = rs;
-                            settings.OnDownloadProgressChanged();
+                            downloader.DownloadedSize = rs;
+                            downloader.OnDownloadProgressChanged();
                         }
                     }
                     catch { outreceive = true; }
                 }
-                if (fs.Position < settings.TotalSize) outreceive = true;
-                if (!outreceive) settings.DownloadedSize += 512;
+                if (fs.Position < downloader.TotalSize) outreceive = true;
+                if (!outreceive) downloader.DownloadedSize += 512;
             }
             try { fs.Close(); fs.Dispose(); }
             catch { }
@@ -168,10 +168,10 @@ namespace GMusicBoxUpdater
             catch { }
             if (outreceive == false)
             {
-                settings.DownloadedSize = settings.TotalSize;
-                settings.OnDownloadProgressChanged();
-                settings.DownloadCompleted = true;
-                settings.OnDownloadComplete();
+                downloader.DownloadedSize = downloader.TotalSize;
+                downloader.OnDownloadProgressChanged();
+                downloader.DownloadCompleted = true;
+                downloader.OnDownloadComplete();
             }
             else
             {
@@ -198,7 +198,7 @@ namespace GMusicBoxUpdater
             try
             {
                 
-                if (settings.DownloadCompleted==false)File.Delete(filename);
+                if (downloader.DownloadCompleted==false)File.Delete(filename);
             }
             catch { }
         }

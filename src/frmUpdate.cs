@@ -112,10 +112,10 @@ namespace GMusicBoxUpdater
 
                 if (version != null)
                 {
-                    string[] ver2 = vers.InnerText.Split('.');
-                    string[] ver1 = version.Split('.');
+                    string[] latest = vers.InnerText.Split('.');
+                    string[] current = version.Split('.');
                     int i;
-                    for (i = 0; i <= 3; i++) { if (int.Parse(ver2[i]) != int.Parse(ver1[i])) { e.Result = int.Parse(ver2[i]) > int.Parse(ver1[i]) ? 1 : 0; break; } }
+                    for (i = 0; i <= 3; i++) { if (int.Parse(latest[i]) != int.Parse(current[i])) { e.Result = int.Parse(latest[i]) > int.Parse(current[i]) ? 1 : 0; break; } }
                     if (i == 4) e.Result = 0;
                 }
             }
