@@ -52,7 +52,7 @@ namespace GMusicBoxUpdater
 
         public long TotalSize { get { return md.TotalSize; } }
         public long BytesReceived { get { return md.DownloadedSize; } }
-        public double ProgressPercentage { get { if (ts == 0) return 0; else return ((double)br / (double)ts) * 100; } }
+        public double ProgressPercentage { get { if (ts == 0) return 0; else return ((double)br / ts) * 100; } }
         public double Speed { get { if (this.BytesReceived == this.TotalSize) return 0; else return speed; } }
         public DateTime RemainingTime
         {
@@ -128,7 +128,6 @@ namespace GMusicBoxUpdater
         public void Stop()
         {
             md.Stop();
-            md = null;
             md = new MusicDownloader();
             md.DownloadProgressChanged += new EventHandler(md_DownloadProgressChanged);
             md.DownloadComplete += new EventHandler(md_DownloadComplete);
@@ -154,8 +153,7 @@ namespace GMusicBoxUpdater
             {
                 try
                 {
-                    CompleteDownloadCallBack c = new CompleteDownloadCallBack(CompleteDownload);
-                    this.Invoke(c);
+                    this.Invoke(new CompleteDownloadCallBack(CompleteDownload));
                 }
                 catch { }
             }
@@ -182,8 +180,7 @@ namespace GMusicBoxUpdater
         {
             if (this.InvokeRequired)
             {
-                SetValueCallBack s = new SetValueCallBack(SetValue);
-                this.Invoke(s, value);
+                this.Invoke(new SetValueCallBack(SetValue), value);
             }
             else Value = value;
         }

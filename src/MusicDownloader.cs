@@ -135,7 +135,7 @@ namespace GMusicBoxUpdater
                         request = (HttpWebRequest)WebRequest.Create(strUrl);
                         request.AddRange(0);
                         ns = request.GetResponse().GetResponseStream();
-                        nreadsize = ns.Read(nbytes, 0, 512);
+                        nreadsize = ns.Read(nbytes, 0, nbytes.Length);
                     }
                     catch { ns = null; continue; }
                     break;
@@ -149,7 +149,7 @@ namespace GMusicBoxUpdater
                         if (downloader.paused == false)
                         {
                             fs.Write(nbytes, 0, nreadsize);
-                            nreadsize = ns.Read(nbytes, 0, 512);
+                            nreadsize = ns.Read(nbytes, 0, nbytes.Length);
                             rs += nreadsize;
                             downloader.DownloadedSize = rs;
                             downloader.OnDownloadProgressChanged();

@@ -119,7 +119,7 @@ namespace GMusicBoxUpdater
                     if (i == 4) e.Result = 0;
                 }
             }
-            catch (Exception ex) { ReportErrorCallBack r = new ReportErrorCallBack(ReportError); Invoke(r, ex); e.Result = false; }
+            catch (Exception ex) { Invoke(new ReportErrorCallBack(ReportError), ex); e.Result = false; }
         }
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
