@@ -48,7 +48,7 @@ namespace GMusicBoxUpdater.Tests
 
         public void Dispose()
         {
-            if (form != null) form.Dispose();
+            if (form != null) { Bar.Stop(); form.Dispose(); } // a failed download leaves its timers setting the bar from other threads
             if (running != null && !running.HasExited) running.Kill();
             server.Stop();
             Directory.Delete(dir, true);
@@ -212,6 +212,9 @@ namespace GMusicBoxUpdater.Tests
             Assert.Contains("是否立即运行？", asked[0]);
             Assert.True(Bar.DownloadCompleted);
             File.Delete(appPath);
+            bool drained = false; // the progress timer's queued updates run first: Start's size query waits on the thread pool
+            ThreadPool.QueueUserWorkItem(delegate { drained = true; });
+            Pump(() => drained);
             using (Answer(text => DialogResult.Cancel))
             {
                 Bar.Start(); // the same control downloads again
